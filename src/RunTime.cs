@@ -117,9 +117,8 @@ namespace PELSATOR
                 // lets create key value pers and add them to dict
                 for (int i = 0; i < vs.Length; i++)
                 {
-                    // Unlike the other pairs, the first pair keeps any '*' in its value, and a
-                    // one-item list throws here before anything is added.
-                    if (i == 0) values.Add(vs[i], vs[i + 1]);
+                    // A one-item list throws here before anything is added.
+                    if (i == 0) values.Add(vs[i], vs[i + 1].Replace("*", ","));
                     else
                     {
                         // An odd-length list makes the last even index read vs[i + 1] out of
@@ -328,8 +327,8 @@ namespace PELSATOR
             string newv = "";
             string newvars = "";
             int counter = 0;
-            // Rebuilds a flat key,value,key,value list in dictionary order. '*' in the first value
-            // and quotes in keys and values are kept as they are.
+            // Rebuilds a flat key,value,key,value list in dictionary order. Quotes in keys and
+            // values are kept as they are.
             foreach (KeyValuePair<string, string> val in values)
             {
                 newv = string.Format("{0},{1}", val.Key, val.Value);//from "MCVARIABLEA","MCBRIDGE" yields MCVARIABLEA,MCBRIDGE
