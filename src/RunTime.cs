@@ -164,9 +164,8 @@ namespace PELSATOR
             string AppDirectory = "";
 
             values.TryGetValue("TORTATRAAPPDIRECTORY", out AppDirectory);
-            // TryGetValue sets a missing key to null, so Replace here throws a
-            // NullReferenceException. Nothing in this method catches it.
-            AppDirectory = AppDirectory.Replace("\"", ""); //Remove the leading ""
+            // TryGetValue sets a missing key to null, which is read as an empty folder.
+            AppDirectory = (AppDirectory ?? "").Replace("\"", ""); //Remove the leading ""
             logger.Info("AppDirectory = [{0}]", AppDirectory);
 
 
@@ -174,7 +173,7 @@ namespace PELSATOR
             string DataDirectory = "";
 
             values.TryGetValue("TORTATRADATADIRECTORY", out DataDirectory);
-            DataDirectory = DataDirectory.Replace("\"", ""); //Remove the leading ""
+            DataDirectory = (DataDirectory ?? "").Replace("\"", ""); //Remove the leading ""
             logger.Info("DataDirectory = [{0}]", DataDirectory);
 
 
@@ -184,9 +183,9 @@ namespace PELSATOR
             string isWin64 = "";
 
             values.TryGetValue("ISWIN64BIT", out isWin64);
-            // Anything other than TRUE in any letter case, including a quoted "TRUE", counts as a
-            // 32-bit system.
-            if (isWin64.ToUpper() != "TRUE") isWin64bit = false;
+            // Anything other than TRUE in any letter case, including a quoted "TRUE" or a missing
+            // flag, counts as a 32-bit system.
+            if (isWin64?.ToUpper() != "TRUE") isWin64bit = false;
 
             logger.Info("isWin64bit = [{0}]", isWin64bit);
 
@@ -245,8 +244,8 @@ namespace PELSATOR
                     // Any role other than STANDALONE or SERVER, or a missing role, falls back to
                     // DEVELOPMENT.
                     configType = Config.ConfigTypes.DEVELOPMENT;
-                    if (MCsaysInstallMCServices.ToUpper() == "STANDALONE") configType = Config.ConfigTypes.STANDALONE;
-                    if (MCsaysInstallMCServices.ToUpper() == "SERVER") configType = Config.ConfigTypes.SERVER;
+                    if (MCsaysInstallMCServices?.ToUpper() == "STANDALONE") configType = Config.ConfigTypes.STANDALONE;
+                    if (MCsaysInstallMCServices?.ToUpper() == "SERVER") configType = Config.ConfigTypes.SERVER;
 
                     bool Success = false;
                     //Install SIRouter
@@ -281,8 +280,8 @@ namespace PELSATOR
                     // reassigned before use, because switch cases share one scope.
                     values.TryGetValue("MCCOMPUTERROLE", out MCsaysInstallMCServices);
                     configType = Config.ConfigTypes.DEVELOPMENT;
-                    if (MCsaysInstallMCServices.ToUpper() == "STANDALONE") configType = Config.ConfigTypes.STANDALONE;
-                    if (MCsaysInstallMCServices.ToUpper() == "SERVER") configType = Config.ConfigTypes.SERVER;
+                    if (MCsaysInstallMCServices?.ToUpper() == "STANDALONE") configType = Config.ConfigTypes.STANDALONE;
+                    if (MCsaysInstallMCServices?.ToUpper() == "SERVER") configType = Config.ConfigTypes.SERVER;
 
                     Success = false;
 

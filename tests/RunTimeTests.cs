@@ -114,12 +114,19 @@ namespace Tests
          Assert.Equal("\"True\"", Value(Execute("INSTALLSERVICES", role: "DEVELOPMENT"), "INSTALLSERVICES"));
          Assert.NotNull(Service("SIRouter"));
          Assert.Null(Service("MCService"));
+
+         // Missing folders, 64-bit flag and role read as empty, 32-bit and DEVELOPMENT.
+         Directory.Delete(Path.Combine(state, "services"), true);
+         Assert.Equal("\"True\"", Value(Execute("VERSION,1.0", "INSTALLSERVICES"), "INSTALLSERVICES"));
+         Assert.Equal("RUNNING\n\"SIRouter.exe\" DEVELOPMENT \"\"\n", Service("SIRouter"));
+         Assert.Null(Service("MCService"));
       }
 
       [Fact]
       public void UninstallServicesRemovesWhatIsInstalled()
       {
          Assert.Equal("\"False\"", Value(Execute("UNINSTALLSERVICES"), "UNINSTALLSERVICES"));
+         Assert.Equal("\"False\"", Value(Execute("VERSION,1.0", "UNINSTALLSERVICES"), "UNINSTALLSERVICES"));
          Execute("INSTALLSERVICES");
          Assert.Equal("\"True\"", Value(Execute("UNINSTALLSERVICES"), "UNINSTALLSERVICES"));
          Assert.Null(Service("SIRouter"));
