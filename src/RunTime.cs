@@ -83,17 +83,17 @@ namespace PELSATOR
             // sometimes the variables are messed up and have commas in middle of variables, so we replace the "," contained in "" with * to make csv strings correct again
             //Example:  ..."TORTATRASERVICES","Microsoft SQL Server 2008 Native Client,Microsoft SQL Server Browser,MSSQLSERVER,SQLSERVERAGENT,SQLWriter",..
             char[] varChar = variables.ToCharArray();
-            // Tracks whether the scan is inside a quoted section. Each double quote flips it, and
+            // Tracks whether the scan is outside a quoted section. Each double quote flips it, and
             // a comma inside quotes becomes '*' so the split on commas keeps the value whole. An
             // odd number of quotes leaves the rest of the string treated as quoted.
-            bool comma = true;
+            bool outsideQuotes = true;
             for (int i = 0; i < varChar.Length; i++)
             {
                 if (varChar[i].ToString() == "\"")
                 {
-                    comma = !comma;
+                    outsideQuotes = !outsideQuotes;
                 }
-                if (!comma && varChar[i].ToString() == ",")
+                if (!outsideQuotes && varChar[i].ToString() == ",")
                 {
                     varChar[i] = '*';
                 }
