@@ -239,13 +239,13 @@ namespace PELSATOR
                 case "INSTALLSERVICES":
                     logger.Info("##### Install Services ...######");
 
-                    string MCsaysInstallMCServices = "";
-                    values.TryGetValue("MCCOMPUTERROLE", out MCsaysInstallMCServices);
+                    string computerRole = "";
+                    values.TryGetValue("MCCOMPUTERROLE", out computerRole);
                     // Any role other than STANDALONE or SERVER, or a missing role, falls back to
                     // DEVELOPMENT.
                     configType = Config.ConfigTypes.DEVELOPMENT;
-                    if (MCsaysInstallMCServices?.ToUpper() == "STANDALONE") configType = Config.ConfigTypes.STANDALONE;
-                    if (MCsaysInstallMCServices?.ToUpper() == "SERVER") configType = Config.ConfigTypes.SERVER;
+                    if (computerRole?.ToUpper() == "STANDALONE") configType = Config.ConfigTypes.STANDALONE;
+                    if (computerRole?.ToUpper() == "SERVER") configType = Config.ConfigTypes.SERVER;
 
                     bool Success = false;
                     //Install SIRouter
@@ -278,10 +278,10 @@ namespace PELSATOR
 
                     // The variable declared in the INSTALLSERVICES case is reused here. It is
                     // reassigned before use, because switch cases share one scope.
-                    values.TryGetValue("MCCOMPUTERROLE", out MCsaysInstallMCServices);
+                    values.TryGetValue("MCCOMPUTERROLE", out computerRole);
                     configType = Config.ConfigTypes.DEVELOPMENT;
-                    if (MCsaysInstallMCServices?.ToUpper() == "STANDALONE") configType = Config.ConfigTypes.STANDALONE;
-                    if (MCsaysInstallMCServices?.ToUpper() == "SERVER") configType = Config.ConfigTypes.SERVER;
+                    if (computerRole?.ToUpper() == "STANDALONE") configType = Config.ConfigTypes.STANDALONE;
+                    if (computerRole?.ToUpper() == "SERVER") configType = Config.ConfigTypes.SERVER;
 
                     Success = false;
 
