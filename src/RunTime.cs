@@ -129,8 +129,7 @@ namespace PELSATOR
                             // logged.
                             if (!values.ContainsKey(vs[i]))
                             {
-                                string v = vs[i + 1].Replace("*", ",");
-                                values.Add(vs[i], v);
+                                values.Add(vs[i], vs[i + 1].Replace("*", ","));
                             }
                             else logger.Info("A duplicate 'currentVariable' exists [{0}]", vs[i]);
                         }
